@@ -1,0 +1,75 @@
+/*
+ * Runs startup in a fixed order: licensing, then the local database, then customer integrity
+ * checks and an optional password prompt. If opening the database throws, it restores the backup
+ * named in a pointer file when that backup exists, shows an error and shuts down.
+ */
+using System;
+using System.IO;
+using System.Windows;
+using PelneVel.Desktop.Services;
+using PelneVel.Desktop.Views;
+
+namespace PelneVel.Desktop;
+
+public partial class App : Application
+{
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        LicenseService.Initialize();
+
+        var restorePointer = Path.Combine(AppPaths.DataDirectory, "pending_update_restore.txt");
+        try
+        {
+            DatabaseService.Initialize();
+            // Removing the pointer after a successful open means a later failure cannot restore an
+            // outdated backup.
+            if (File.Exists(restorePointer)) File.Delete(restorePointer);
+        }
+        catch (Exception exception)
+        {
+            var restored = false;
+            try
+            {
+                if (File.Exists(restorePointer))
+                {
+                    var backup = File.ReadAllText(restorePointer).Trim();
+                    if (File.Exists(backup))
+                    {
+                        // Stale WAL and shared-memory files are deleted first so SQLite cannot
+                        // apply leftover journal pages to the restored copy.
+                        foreach (var suffix in new[] { "-wal", "-shm" })
+                        {
+                            var sidecar = AppPaths.DatabasePath + suffix;
+                            if (File.Exists(sidecar)) File.Delete(sidecar);
+                        }
+                        File.Copy(backup, AppPaths.DatabasePath, true);
+                        restored = true;
+                    }
+                    // The pointer is removed even when its backup is missing, so a restore is
+                    // tried only once.
+                    File.Delete(restorePointer);
+                }
+            }
+            catch { }
+
+            MessageBox.Show(restored
+                ? "Güncelleme sırasında yerel veritabanı yükseltilemedi. Güncelleme öncesi yedeğiniz otomatik olarak geri yüklendi. Veri kaybını önlemek için program kapatılacak.\n\n" + exception.Message
+                : "Yerel veritabanı başlatılamadı. Verilerinizin üzerine yazılmadı. Program kapatılacak.\n\n" + exception.Message,
+                "PelneVel Veritabanı", MessageBoxButton.OK, MessageBoxImage.Error);
+            // The return keeps the integrity check and password prompt from running.
+            Shutdown(); return;
+        }
+        CustomerIntegrityService.Initialize();
+        if (AppSettingsService.HasAppPassword)
+        {
+            var unlock = new AppUnlockWindow();
+            // A dialog result of false or null both end the app.
+            if (unlock.ShowDialog() != true)
+            {
+                Shutdown();
+                return;
+            }
+        }
+    }
+}
