@@ -63,6 +63,8 @@ public partial class App : Application
         CustomerIntegrityService.Initialize();
         if (AppSettingsService.HasAppPassword)
         {
+            // While the dialog is the only window, closing it must not end the app on its own.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             var unlock = new AppUnlockWindow();
             // A dialog result of false or null both end the app.
             if (unlock.ShowDialog() != true)
@@ -70,6 +72,7 @@ public partial class App : Application
                 Shutdown();
                 return;
             }
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
         }
     }
 }

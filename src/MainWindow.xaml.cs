@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     /// EnsureConnectedForMessaging and DeactivateLicense_Click, so logging in, refreshing or
     /// logging out must go through this one instance for the sidebar and message buttons to agree.
     /// </summary>
-    private readonly DesktopApiService _desktopApi = new();
+    private readonly DesktopApiService _desktopApi = Environment.GetEnvironmentVariable("PELNEVEL_API_URL") is { Length: > 0 } apiUrl ? new() { BaseUrl = apiUrl } : new();
     private readonly BackupService _backupService = new();
 
     /// <summary>
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var editor = new Views.DebtEditWindow(customers, customerId: customerId) { Owner = this };
+        var editor = new Views.DebtEditWindow(customers, selectedCustomerId: customerId) { Owner = this };
         var dialogResult = editor.ShowDialog();
         // InstallmentRequested is checked before the dialog result, so asking for an installment
         // sale switches dialogs whatever the debt dialog returned, and no plain debt is saved.
@@ -486,7 +486,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var editor = new Views.InstallmentSaleWindow(customers, customerId: customerId) { Owner = this };
+        var editor = new Views.InstallmentSaleWindow(customers, selectedCustomerId: customerId) { Owner = this };
         if (editor.ShowDialog() == true)
         {
             try
@@ -579,7 +579,7 @@ public partial class MainWindow : Window
     private void EditInstallmentSale(InstallmentSale sale)
     {
         var rows = _financialService.GetInstallmentRows(sale.Id);
-        var editor = new Views.InstallmentSaleWindow(_customerService.GetAll(), customerId: sale.CustomerId, sale: sale, rows: rows) { Owner = this };
+        var editor = new Views.InstallmentSaleWindow(_customerService.GetAll(), selectedCustomerId: sale.CustomerId, existing: sale, existingRows: rows) { Owner = this };
         if (editor.ShowDialog() == true)
         {
             try
@@ -1829,7 +1829,7 @@ public partial class MainWindow : Window
             var sale = _financialService.GetInstallmentSale(debt.InstallmentSaleId.Value);
             if (sale is not null) { EditInstallmentSale(sale); return; }
         }
-        var editor = new Views.DebtEditWindow(_customerService.GetAll(), customerId: debt.CustomerId, debt: debt) { Owner = this };
+        var editor = new Views.DebtEditWindow(_customerService.GetAll(), selectedCustomerId: debt.CustomerId, existing: debt) { Owner = this };
         if (editor.ShowDialog() != true) return;
 
         try

@@ -196,7 +196,7 @@ public partial class DebtEditWindow : Window
         DialogResult = true;
     }
 
-    private static bool TryParseAmount(string? text, out decimal value)
+    internal static bool TryParseAmount(string? text, out decimal value)
     {
         // The current culture is tried first, then a fallback matching the warning's example
         // format: every dot is dropped as a group separator and the comma becomes the decimal
