@@ -1,7 +1,8 @@
 /*
  * Runs startup in a fixed order: licensing, then the local database, then customer integrity
- * checks and an optional password prompt. If opening the database throws, it restores the backup
- * named in a pointer file when that backup exists, shows an error and shuts down.
+ * checks and an optional password prompt, and then the main window. If opening the database
+ * throws, it restores the backup named in a pointer file when that backup exists, shows an error
+ * and shuts down.
  */
 using System;
 using System.IO;
@@ -74,5 +75,7 @@ public partial class App : Application
             }
             ShutdownMode = ShutdownMode.OnLastWindowClose;
         }
+        // Opened here rather than through StartupUri, which WPF follows even after Shutdown().
+        new MainWindow().Show();
     }
 }
