@@ -7,6 +7,7 @@
 using System;
 using System.IO;
 using System.Windows;
+using Microsoft.Data.Sqlite;
 using PelneVel.Desktop.Services;
 using PelneVel.Desktop.Views;
 
@@ -30,6 +31,7 @@ public partial class App : Application
         catch (Exception exception)
         {
             var restored = false;
+            Exception? restoreError = null;
             try
             {
                 if (File.Exists(restorePointer))
@@ -37,14 +39,21 @@ public partial class App : Application
                     var backup = File.ReadAllText(restorePointer).Trim();
                     if (File.Exists(backup))
                     {
-                        // Stale WAL and shared-memory files are deleted first so SQLite cannot
-                        // apply leftover journal pages to the restored copy.
+                        // The failed open left pooled connections holding the database and its
+                        // journal files open, which Windows would not let be deleted or replaced.
+                        SqliteConnection.ClearAllPools();
+                        // The backup is copied beside the database first, so a backup that can't
+                        // be read fails before anything of the current data is touched.
+                        var staged = AppPaths.DatabasePath + ".restore";
+                        File.Copy(backup, staged, true);
+                        // Stale WAL and shared-memory files are deleted before the copy takes the
+                        // database's place so SQLite cannot apply leftover journal pages to it.
                         foreach (var suffix in new[] { "-wal", "-shm" })
                         {
                             var sidecar = AppPaths.DatabasePath + suffix;
                             if (File.Exists(sidecar)) File.Delete(sidecar);
                         }
-                        File.Copy(backup, AppPaths.DatabasePath, true);
+                        File.Move(staged, AppPaths.DatabasePath, true);
                         restored = true;
                     }
                     // The pointer is removed even when its backup is missing, so a restore is
@@ -52,10 +61,12 @@ public partial class App : Application
                     File.Delete(restorePointer);
                 }
             }
-            catch { }
+            catch (Exception error) { restoreError = error; }
 
             MessageBox.Show(restored
                 ? "Güncelleme sırasında yerel veritabanı yükseltilemedi. Güncelleme öncesi yedeğiniz otomatik olarak geri yüklendi. Veri kaybını önlemek için program kapatılacak.\n\n" + exception.Message
+                : restoreError != null
+                ? "Yerel veritabanı başlatılamadı ve güncelleme öncesi yedeğiniz geri yüklenemedi. Program kapatılacak.\n\n" + exception.Message + "\n\n" + restoreError.Message
                 : "Yerel veritabanı başlatılamadı. Verilerinizin üzerine yazılmadı. Program kapatılacak.\n\n" + exception.Message,
                 "PelneVel Veritabanı", MessageBoxButton.OK, MessageBoxImage.Error);
             // The return keeps the integrity check and password prompt from running.

@@ -1693,7 +1693,7 @@ public partial class MainWindow : Window
     /// The extension is checked again after the dialog because the dialog filter does not stop a
     /// typed name with another extension. The file is copied under a fixed name in the branding
     /// folder, overwriting an earlier logo with the same extension, and the stored path points at
-    /// that copy.
+    /// that copy. A file that can't be copied is reported and leaves the setting as it was.
     /// </summary>
     private void ChooseBusinessLogo_Click(object sender, RoutedEventArgs e)
     {
@@ -1714,7 +1714,12 @@ public partial class MainWindow : Window
         var brandingDirectory = Path.Combine(AppPaths.DataDirectory, "branding");
         Directory.CreateDirectory(brandingDirectory);
         var targetPath = Path.Combine(brandingDirectory, "company_logo" + extension);
-        File.Copy(dialog.FileName, targetPath, true);
+        try
+        {
+            // The stored logo picked again is already in place, and a file can't be copied onto itself.
+            if (!string.Equals(Path.GetFullPath(dialog.FileName), targetPath, StringComparison.OrdinalIgnoreCase)) File.Copy(dialog.FileName, targetPath, true);
+        }
+        catch (Exception ex) { ShowFriendlyError(ex, "Şirket Logosu"); return; }
         AppSettingsService.Set("company_logo_path", targetPath);
         LoadBusinessLogoPreview();
     }

@@ -202,7 +202,7 @@ public sealed class DesktopApiService
         try
         {
             using var req = AuthorizedRequest(HttpMethod.Post, BaseUrl + "?action=logout");
-            await _http.SendAsync(req);
+            using var response = await _http.SendAsync(req);
         }
         catch
         {
