@@ -7,6 +7,7 @@
  * is kept between calls, so the methods can be called in any order.
  */
 using Microsoft.Data.Sqlite;
+using PelneVel.Desktop.Models;
 
 namespace PelneVel.Desktop.Services;
 
@@ -17,9 +18,9 @@ public sealed class ReportService
     /// query that sums debts, payments and credits per customer. Rows come back sorted by open
     /// debt, largest first, and then by name without regard to case.
     /// </summary>
-    public IReadOnlyList<PelneVel.Desktop.Models.CustomerBalanceReportRow> GetCustomerBalances(string? search = null, string filter = "all")
+    public IReadOnlyList<CustomerBalanceReportRow> GetCustomerBalances(string? search = null, string filter = "all")
     {
-        var rows = new List<PelneVel.Desktop.Models.CustomerBalanceReportRow>();
+        var rows = new List<CustomerBalanceReportRow>();
         using var connection = OpenConnection();
         using var cmd = connection.CreateCommand();
         var conditions = new List<string>();
@@ -95,7 +96,7 @@ LEFT JOIN (
 ORDER BY COALESCE(d.open_cents,0) DESC,c.full_name COLLATE NOCASE;";
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
-            rows.Add(new PelneVel.Desktop.Models.CustomerBalanceReportRow
+            rows.Add(new CustomerBalanceReportRow
             {
                 CustomerId = reader.GetInt64(0),
                 FullName = reader.GetString(1),
@@ -121,7 +122,7 @@ ORDER BY COALESCE(d.open_cents,0) DESC,c.full_name COLLATE NOCASE;";
     /// activity filter fall back to a plain lookup that fills only id, name, phone and email. An
     /// unknown id throws.
     /// </summary>
-    public PelneVel.Desktop.Models.CustomerBalanceReportRow GetCustomerSummary(long customerId)
+    public CustomerBalanceReportRow GetCustomerSummary(long customerId)
     {
         var existing = GetCustomerBalances().FirstOrDefault(x => x.CustomerId == customerId);
         if (existing is not null)
@@ -133,16 +134,16 @@ ORDER BY COALESCE(d.open_cents,0) DESC,c.full_name COLLATE NOCASE;";
         using var reader = cmd.ExecuteReader();
         if (!reader.Read())
             throw new InvalidOperationException("Müşteri bulunamadı.");
-        return new PelneVel.Desktop.Models.CustomerBalanceReportRow { CustomerId = customerId, FullName = reader.GetString(0), Phone = reader.GetString(1), Email = reader.GetString(2) };
+        return new CustomerBalanceReportRow { CustomerId = customerId, FullName = reader.GetString(0), Phone = reader.GetString(1), Email = reader.GetString(2) };
     }
 
     /// <summary>
     /// Returns the customer's debts recorded after the day of the latest payment, as material for a
     /// reminder.
     /// </summary>
-    public IReadOnlyList<PelneVel.Desktop.Models.DebtReminderItem> GetDebtsAfterLastPayment(long customerId)
+    public IReadOnlyList<DebtReminderItem> GetDebtsAfterLastPayment(long customerId)
     {
-        var items = new List<PelneVel.Desktop.Models.DebtReminderItem>();
+        var items = new List<DebtReminderItem>();
         using var connection = OpenConnection();
         DateTime? lastPayment = null;
         using (var cmd = connection.CreateCommand())
@@ -163,7 +164,7 @@ ORDER BY COALESCE(d.open_cents,0) DESC,c.full_name COLLATE NOCASE;";
         debtCmd.Parameters.AddWithValue("$id", customerId);
         if (lastPayment.HasValue) debtCmd.Parameters.AddWithValue("$last", lastPayment.Value.ToString("yyyy-MM-dd"));
         using var reader = debtCmd.ExecuteReader();
-        while (reader.Read()) items.Add(new PelneVel.Desktop.Models.DebtReminderItem { DebtDate = DateTime.Parse(reader.GetString(0)), Description = reader.GetString(1), Amount = Money.FromCents(reader.GetInt64(2)), PaidAmount = Money.FromCents(reader.GetInt64(3)) });
+        while (reader.Read()) items.Add(new DebtReminderItem { DebtDate = DateTime.Parse(reader.GetString(0)), Description = reader.GetString(1), Amount = Money.FromCents(reader.GetInt64(2)), PaidAmount = Money.FromCents(reader.GetInt64(3)) });
         return items;
     }
 
@@ -171,9 +172,9 @@ ORDER BY COALESCE(d.open_cents,0) DESC,c.full_name COLLATE NOCASE;";
     /// Merges debts and payments into one feed with UNION ALL, newest day first, capped at a
     /// clamped row count.
     /// </summary>
-    public IReadOnlyList<PelneVel.Desktop.Models.HomeActivityRow> GetRecentActivity(string? search = null, string filter = "all", int limit = 40)
+    public IReadOnlyList<HomeActivityRow> GetRecentActivity(string? search = null, string filter = "all", int limit = 40)
     {
-        var rows = new List<PelneVel.Desktop.Models.HomeActivityRow>();
+        var rows = new List<HomeActivityRow>();
         using var connection = OpenConnection();
         using var cmd = connection.CreateCommand();
         var debtConditions = new List<string>();
@@ -213,7 +214,7 @@ ORDER BY date(activity_date) DESC, sort_id DESC
 LIMIT $limit;";
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
-            rows.Add(new PelneVel.Desktop.Models.HomeActivityRow
+            rows.Add(new HomeActivityRow
             {
                 Date = DateTime.Parse(reader.GetString(0)),
                 Type = reader.GetString(1),
@@ -228,9 +229,9 @@ LIMIT $limit;";
     /// Loads all debts, then all payments, into one list, and then computes a running balance over
     /// a combined order.
     /// </summary>
-    public IReadOnlyList<PelneVel.Desktop.Models.AccountActivityRow> GetCustomerActivity(long customerId)
+    public IReadOnlyList<AccountActivityRow> GetCustomerActivity(long customerId)
     {
-        var rows = new List<PelneVel.Desktop.Models.AccountActivityRow>();
+        var rows = new List<AccountActivityRow>();
         using var connection = OpenConnection();
         using (var cmd = connection.CreateCommand())
         {
@@ -239,7 +240,7 @@ LIMIT $limit;";
             using var reader = cmd.ExecuteReader();
             // When installment_no is present, the label reads as number/count, for example "2/6".
             while (reader.Read())
-                rows.Add(new PelneVel.Desktop.Models.AccountActivityRow { EntityId = reader.GetInt64(0), Date = DateTime.Parse(reader.GetString(1)), Type = "Borç", Description = reader.GetString(2), DebtAmount = Money.FromCents(reader.GetInt64(3)), ProductServiceName = reader.IsDBNull(4) ? "" : reader.GetString(4), DueDate = reader.IsDBNull(5) ? null : DateTime.Parse(reader.GetString(5)), InvoiceNumber = reader.IsDBNull(6) ? "" : reader.GetString(6), InstallmentLabel = reader.IsDBNull(7) ? "" : $"{reader.GetInt32(7)}/{reader.GetInt32(8)}" });
+                rows.Add(new AccountActivityRow { EntityId = reader.GetInt64(0), Date = DateTime.Parse(reader.GetString(1)), Type = "Borç", Description = reader.GetString(2), DebtAmount = Money.FromCents(reader.GetInt64(3)), ProductServiceName = reader.IsDBNull(4) ? "" : reader.GetString(4), DueDate = reader.IsDBNull(5) ? null : DateTime.Parse(reader.GetString(5)), InvoiceNumber = reader.IsDBNull(6) ? "" : reader.GetString(6), InstallmentLabel = reader.IsDBNull(7) ? "" : $"{reader.GetInt32(7)}/{reader.GetInt32(8)}" });
         }
         using (var cmd = connection.CreateCommand())
         {
@@ -247,7 +248,7 @@ LIMIT $limit;";
             cmd.Parameters.AddWithValue("$id", customerId);
             using var reader = cmd.ExecuteReader();
             while (reader.Read())
-                rows.Add(new PelneVel.Desktop.Models.AccountActivityRow { EntityId = reader.GetInt64(0), Date = DateTime.Parse(reader.GetString(1)), Type = "Tahsilat", Description = reader.GetString(2), PaymentAmount = Money.FromCents(reader.GetInt64(3)), PaymentType = reader.IsDBNull(4) ? "Nakit" : reader.GetString(4) });
+                rows.Add(new AccountActivityRow { EntityId = reader.GetInt64(0), Date = DateTime.Parse(reader.GetString(1)), Type = "Tahsilat", Description = reader.GetString(2), PaymentAmount = Money.FromCents(reader.GetInt64(3)), PaymentType = reader.IsDBNull(4) ? "Nakit" : reader.GetString(4) });
         }
         decimal running = 0;
         // The sort key puts entries in date order, and within a date by id doubled, with payments
@@ -268,12 +269,12 @@ LIMIT $limit;";
     /// Snaps the requested span to 7, 31 or 365 days ending today. For example, 10 becomes 31, 7 or
     /// less becomes 7, and anything over 31 becomes 365.
     /// </summary>
-    public IReadOnlyList<PelneVel.Desktop.Models.HomePeriodSummaryRow> GetHomePeriodSummary(int days)
+    public IReadOnlyList<HomePeriodSummaryRow> GetHomePeriodSummary(int days)
     {
         days = days <= 7 ? 7 : days <= 31 ? 31 : 365;
         // The window counts today, so 31 days starts 30 days back.
         var start = DateTime.Today.AddDays(-(days - 1));
-        var rows = new List<PelneVel.Desktop.Models.HomePeriodSummaryRow>();
+        var rows = new List<HomePeriodSummaryRow>();
         using var connection = OpenConnection();
         using var cmd = connection.CreateCommand();
         // The recursive CTE yields one row per calendar day from $start up to local today, so days
@@ -290,7 +291,7 @@ FROM dates ORDER BY d;";
         while (reader.Read())
         {
             var date = DateTime.Parse(reader.GetString(0));
-            rows.Add(new PelneVel.Desktop.Models.HomePeriodSummaryRow
+            rows.Add(new HomePeriodSummaryRow
             {
                 PeriodLabel = date.ToString(days <= 31 ? "dd.MM" : "dd.MM.yy"),
                 DebtAmount = Money.FromCents(reader.GetInt64(1)),
@@ -304,7 +305,7 @@ FROM dates ORDER BY d;";
         {
             return rows.Select((row, index) => new { Row = row, Date = start.AddDays(index) })
                 .GroupBy(x => new { x.Date.Year, x.Date.Month })
-                .Select(g => new PelneVel.Desktop.Models.HomePeriodSummaryRow
+                .Select(g => new HomePeriodSummaryRow
                 {
                     PeriodLabel = new DateTime(g.Key.Year, g.Key.Month, 1).ToString("MMM yy"),
                     DebtAmount = g.Sum(x => x.Row.DebtAmount),
