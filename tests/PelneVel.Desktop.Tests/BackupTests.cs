@@ -1,6 +1,7 @@
 /*
- * J20 through BackupService: a backup brings the earlier data back with a safety copy of what it
- * replaced, and a file that is not a PelneVel database is refused without touching the data.
+ * Backup and restore through BackupService: a backup brings the earlier data back with a safety
+ * copy of what it replaced, and a file that is not a PelneVel database is refused without touching
+ * the data.
  */
 using PelneVel.Desktop.Services;
 

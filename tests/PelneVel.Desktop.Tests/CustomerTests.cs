@@ -1,6 +1,6 @@
 /*
- * J3 through CustomerService, and the rules it rests on: the free limit of five customers and the
- * write lock after the data was changed outside the program.
+ * Customers through CustomerService, and the rules it rests on: the free limit of five customers
+ * and the write lock after the data was changed outside the program.
  */
 using PelneVel.Desktop.Models;
 using PelneVel.Desktop.Services;

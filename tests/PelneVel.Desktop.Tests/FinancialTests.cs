@@ -1,7 +1,8 @@
 /*
- * J4 to J8 through FinancialService and ReportService, and the rules they rest on: payments spread
- * over the oldest open debts with the surplus kept as credit, the spread redone after every change,
- * targeted installment payments, schedule checks, the debt and sale filters and amount bounds.
+ * Debts, payments and installment sales through FinancialService and ReportService, and the rules
+ * they rest on: payments spread over the oldest open debts with the surplus kept as credit, the
+ * spread redone after every change, targeted installment payments, schedule checks, the debt and
+ * sale filters and amount bounds.
  */
 using PelneVel.Desktop.Models;
 

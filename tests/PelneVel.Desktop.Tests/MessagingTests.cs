@@ -1,6 +1,6 @@
 /*
- * J13 and J23's local test entry through MessagingService: the message log, the SMS segment count
- * and the checks on a local test message.
+ * Composed messages and the local test entry through MessagingService: the message log, the SMS
+ * segment count and the checks on a local test message.
  */
 using PelneVel.Desktop.Services;
 

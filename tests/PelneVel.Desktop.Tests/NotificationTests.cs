@@ -1,6 +1,6 @@
 /*
- * J12 through NotificationService: reminders for old open debts and passed due dates, their
- * levels, and the read state kept per reference date.
+ * Notifications through NotificationService: reminders for old open debts and passed due dates,
+ * their levels, and the read state kept per reference date.
  */
 using PelneVel.Desktop.Services;
 

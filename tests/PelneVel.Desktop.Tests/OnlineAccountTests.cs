@@ -1,6 +1,6 @@
 /*
- * J14, J15, J16 and J21's update info through DesktopApiService and the program's services, against
- * the online-account stand-in on a loopback port.
+ * Messages, the online account, the licence and the update info through DesktopApiService and the
+ * program's services, against the online-account stand-in on a loopback port.
  */
 using PelneVel.Desktop.Models;
 using PelneVel.Desktop.Services;

@@ -1,6 +1,6 @@
 /*
- * J9, J10, J17 and J23 through ReportService and FinancialService: the balance report and its
- * filters, the account statement, the home dashboard and the reminder material.
+ * Reports through ReportService and FinancialService: the balance report and its filters, the
+ * account statement, the home dashboard and the reminder material.
  */
 using PelneVel.Desktop.Models;
 

@@ -1,6 +1,6 @@
 /*
- * J2, J15, J18 and J19 through AppSettingsService: the program password, flags and numbers with
- * their defaults, business settings, and the remembered online login.
+ * Settings through AppSettingsService: the program password, flags and numbers with their defaults,
+ * business settings, and the remembered online login.
  */
 using Microsoft.Data.Sqlite;
 using PelneVel.Desktop.Services;

@@ -1,6 +1,6 @@
 /*
- * J1: starting the program creates the database at the current schema and upgrades an older one
- * without losing its rows.
+ * Starting the program creates the database at the current schema and upgrades an older one without
+ * losing its rows.
  */
 using Microsoft.Data.Sqlite;
 using PelneVel.Desktop.Services;

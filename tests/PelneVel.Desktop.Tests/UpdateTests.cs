@@ -1,5 +1,5 @@
 /*
- * J21 through UpdateService: which versions count as newer, and the download check with the
+ * Updates through UpdateService: which versions count as newer, and the download check with the
  * pre-update backup and the pointer that App reads. The installer itself is not started here.
  */
 using System.Security.Cryptography;
